@@ -21,17 +21,22 @@ public class InstallerTests
         return installer.ExitCode;
     }
 
-    static string NewFolder(string home, bool desktop)
+    static string NewFolder(string home, bool desktop, bool previousInstall)
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(dir, home, desktop ? "Desktop" : ""));
+        if (previousInstall)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "WOLO Lite"));
+            File.WriteAllText(Path.Combine(dir, "WOLO Lite/marker"), "old");
+        }
         return dir;
     }
 
     [Fact]
     public void InstallsProgramDataFoldersAndShortcuts()
     {
-        string dir = NewFolder("it's home", true), home = Path.Combine(dir, "it's home"), data = "/usr/share/WOLO Lite";
+        string dir = NewFolder("it's home", true, false), home = Path.Combine(dir, "it's home"), data = "/usr/share/WOLO Lite";
         if (Directory.Exists(data)) Directory.Delete(data, true);
         Assert.Equal(0, Run(dir, home));
         Assert.Equal(File.ReadAllBytes(StandIn), File.ReadAllBytes(Path.Combine(dir, "WOLO Lite/WOLO_Lite.exe")));
@@ -44,9 +49,7 @@ public class InstallerTests
     [Fact]
     public void ReinstallMovesThePreviousInstallAside()
     {
-        string dir = NewFolder("home", true);
-        Directory.CreateDirectory(Path.Combine(dir, "WOLO Lite"));
-        File.WriteAllText(Path.Combine(dir, "WOLO Lite/marker"), "old");
+        string dir = NewFolder("home", true, true);
         Assert.Equal(0, Run(dir, Path.Combine(dir, "home")));
         string previous = Assert.Single(Directory.GetDirectories(dir, "WOLO Lite_previous_*"));
         Assert.Matches(@"_previous_\d{8}_\d{6}$", previous);
@@ -57,9 +60,7 @@ public class InstallerTests
     [Fact]
     public void FailureRollsBackToThePreviousInstall()
     {
-        string dir = NewFolder("home", false);
-        Directory.CreateDirectory(Path.Combine(dir, "WOLO Lite"));
-        File.WriteAllText(Path.Combine(dir, "WOLO Lite/marker"), "old");
+        string dir = NewFolder("home", false, true);
         Assert.Equal(1, Run(dir, Path.Combine(dir, "home")));
         Assert.Equal(new[] { Path.Combine(dir, "WOLO Lite/marker") }, Directory.GetFiles(Path.Combine(dir, "WOLO Lite")));
         Assert.Empty(Directory.GetDirectories(dir, "WOLO Lite_previous_*"));
